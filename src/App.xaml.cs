@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MolMotion
+{
+    public partial class App : Application
+    {
+    }
+}
