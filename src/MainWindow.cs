@@ -125,10 +125,10 @@ namespace MolMotion
                     t = 0;
                     break;
             }
-            SetGeomtry();
+            SetGeometry();
         }
 
-        private void SetGeomtry()
+        private void SetGeometry()
         {
             System.Windows.Media.GeometryGroup myGeometryGroup = new GeometryGroup();
             myGeometryGroup.FillRule = FillRule.Nonzero;
@@ -402,7 +402,7 @@ namespace MolMotion
         {
             if (iPhase < 2) CalcNext(iNumP[iPhase], dt);
             else t = t + dt;
-            SetGeomtry();
+            SetGeometry();
         }
 
         private void radioButton_Checked(object sender, RoutedEventArgs e)
