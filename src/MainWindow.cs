@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -130,10 +129,9 @@ namespace MolMotion
 
         private void SetGeometry()
         {
-            System.Windows.Media.GeometryGroup myGeometryGroup = new GeometryGroup();
+            GeometryGroup myGeometryGroup = new GeometryGroup();
             myGeometryGroup.FillRule = FillRule.Nonzero;
 
-            List<EllipseGeometry> List_EllipseGeometry = new List<EllipseGeometry>();
             int n;
             if (iPhase < 2)
             {
@@ -149,11 +147,7 @@ namespace MolMotion
                     }
                     else
                     {
-                        List_EllipseGeometry.Add(new EllipseGeometry());
-                        List_EllipseGeometry[List_EllipseGeometry.Count - 1].RadiusX = r;
-                        List_EllipseGeometry[List_EllipseGeometry.Count - 1].RadiusY = r;
-                        List_EllipseGeometry[List_EllipseGeometry.Count - 1].Center = new Point(x[i] + r, y[i] + r);
-                        myGeometryGroup.Children.Add(List_EllipseGeometry[List_EllipseGeometry.Count - 1]);
+                        myGeometryGroup.Children.Add(new EllipseGeometry(new Point(x[i] + r, y[i] + r), r, r));
                     }
                 }
                 this.ballOthers.Data = myGeometryGroup;
@@ -177,11 +171,7 @@ namespace MolMotion
                         }
                         else
                         {
-                            List_EllipseGeometry.Add(new EllipseGeometry());
-                            List_EllipseGeometry[List_EllipseGeometry.Count - 1].RadiusX = r;
-                            List_EllipseGeometry[List_EllipseGeometry.Count - 1].RadiusY = r;
-                            List_EllipseGeometry[List_EllipseGeometry.Count - 1].Center = new Point(x[i] + r, y[i] + r);
-                            myGeometryGroup.Children.Add(List_EllipseGeometry[List_EllipseGeometry.Count - 1]);
+                            myGeometryGroup.Children.Add(new EllipseGeometry(new Point(x[i] + r, y[i] + r), r, r));
                         }
                     }
                 }
