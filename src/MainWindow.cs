@@ -198,7 +198,7 @@ namespace MolMotion
             int numCollided = 0;
             // Holds at most 10 candidates tied at exactly the same time.
             int[] iCollided = new int[10];
-            int j00 = -1;
+            int iCand = -1;
 
             for (int i = 0; i < numP; i++)
             {
@@ -325,26 +325,26 @@ namespace MolMotion
                 }
                 // A ball that is the second member (iWall) of a colliding pair is skipped, because
                 // its velocity is updated when its partner j is handled. If a ball appears in
-                // several tied candidates, only the last one found in j00 is applied.
+                // several tied candidates, only the last one found in iCand is applied.
                 for (int j = 0; j < numP; j++)
                 {
-                    bool j0 = false;
+                    bool iP2CollisionFlag = false;
                     for (int k = 0; k < numCollided; k++)
                     {
                         if (iWall[iCollided[k]] != j) continue;
-                        j0 = true;
+                        iP2CollisionFlag = true;
                     }
-                    if (j0) continue;
+                    if (iP2CollisionFlag) continue;
                     bool iP1CollisionFlag = false;
 
                     for (int k = 0; k < numCollided; k++)
                     {
                         if (iP[iCollided[k]] != j) continue;
                         iP1CollisionFlag = true;
-                        j00 = iCollided[k];
+                        iCand = iCollided[k];
                     }
                     if (!iP1CollisionFlag) continue;
-                    int iWallx = iWall[j00];
+                    int iWallx = iWall[iCand];
                     if (iWallx == -1)
                     {
                         vx[j] = -vx[j];
@@ -355,7 +355,7 @@ namespace MolMotion
                     }
                     else
                     {
-                        if(j!=iP[j00]) MessageBox.Show("Error");
+                        if(j!=iP[iCand]) MessageBox.Show("Error");
                         double deltaX = x[iWallx] - x[j];
                         double deltaY = y[iWallx] - y[j];
                         double deltaR = Math.Sqrt(deltaX * deltaX + deltaY * deltaY);
